@@ -1,0 +1,17 @@
+// Stand-in for the NFS-e integrator's library nfsecomum: the integrator's log, a file in the
+// working directory.
+using System;
+using System.IO;
+
+namespace nfsecomum
+{
+    public static class Log
+    {
+        private const string ARQUIVO = "integrador.log";
+
+        public static void WriteLine(string linha)
+        {
+            File.AppendAllText(ARQUIVO, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + linha + Environment.NewLine);
+        }
+    }
+}
