@@ -278,7 +278,7 @@ namespace plugins
                 vetorArquivos = retornaArquivos(numeroArquivos);
                 for (int i = 0; i < vetorArquivos.Length; i++)
                 {
-                   if (!File.Exists(DIR_RETORNO + "\\" + vetorArquivos[i]))
+                   if (!File.Exists(Path.Combine(DIR_RETORNO, vetorArquivos[i])))
                    {
                        Log.WriteLine("Arquivo " + vetorArquivos[i] + ", não encontrado!");
                        resposta = "<ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Numero de nota informado inexistente!</Mensagem><Correcao>Informe outro numero!</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
@@ -287,7 +287,7 @@ namespace plugins
                    {                    
                        Log.WriteLine("Arquivo " + vetorArquivos[i] + ", encontrado com sucesso !");
                        XmlDocument doc = new XmlDocument();
-                       doc.Load(DIR_RETORNO + "\\" + vetorArquivos[i]);
+                       doc.Load(Path.Combine(DIR_RETORNO, vetorArquivos[i]));
 
                        //Monta resposta
                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaNfse>\n" +
@@ -406,7 +406,7 @@ namespace plugins
         {            
             // Overwrites any existing file with the same key in the lotes directory, which is
             // relative to the current working directory.
-            StreamWriter sw1 = new StreamWriter(DIR_RETORNO + "\\" + chave);
+            StreamWriter sw1 = new StreamWriter(Path.Combine(DIR_RETORNO, chave));
             sw1.WriteLine(resposta);
             sw1.Close();
         }
@@ -1054,12 +1054,12 @@ namespace plugins
                   
                   // The response is cached twice: once keyed by series and RPS number, and once
                   // keyed by NFS-e number. The cancel and faixa lookups read "<cnpj>.<nfse>.xml".
-                  string NomeArquivo = DIR_RETORNO + "\\" + cnpjPref + "." + xSerie + "." + yNumero + ".xml";
+                  string NomeArquivo = Path.Combine(DIR_RETORNO, cnpjPref + "." + xSerie + "." + yNumero + ".xml");
                   StreamWriter sw1 = new StreamWriter(NomeArquivo);                  
                   sw1.WriteLine(doc.OuterXml);
                   sw1.Close();
                   
-                  NomeArquivo = DIR_RETORNO + "\\" + cnpjPref + "." + xNumero + ".xml";
+                  NomeArquivo = Path.Combine(DIR_RETORNO, cnpjPref + "." + xNumero + ".xml");
                   StreamWriter sw2 = new StreamWriter(NomeArquivo);                  
                   sw2.WriteLine(doc.OuterXml);
                   sw2.Close(); 
@@ -1440,7 +1440,7 @@ namespace plugins
                 vetorArquivos = retornaArquivos(numeroArquivos);
                 for (int i = 0; i < vetorArquivos.Length; i++)
                 {
-                   if (!File.Exists(DIR_RETORNO + "\\" + vetorArquivos[i]))
+                   if (!File.Exists(Path.Combine(DIR_RETORNO, vetorArquivos[i])))
                    {
                        Log.WriteLine("Arquivo " + vetorArquivos[i] + ", não encontrado!");
                        retCodVer = "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>2</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Arquivo com Código de Verificação " + vetorArquivos[i] + " não encontrado!</Mensagem><Correcao>Informe outro numero!</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
@@ -1449,7 +1449,7 @@ namespace plugins
                    {                    
                        Log.WriteLine("Arquivo " + vetorArquivos[i] + ", encontrado com sucesso !");
                        XmlDocument doc = new XmlDocument();
-                       doc.Load(DIR_RETORNO + "\\" + vetorArquivos[i]);
+                       doc.Load(Path.Combine(DIR_RETORNO, vetorArquivos[i]));
                        XmlNodeList codVer = doc.GetElementsByTagName("CodigoVerificacao","*");
                        // Throws if the cached file has no CodigoVerificacao. The catch then
                        // returns an E99 reply with achou false.

@@ -1,8 +1,9 @@
 using System;
 using nfsetipos;
 
-// Pedidos do integrador montados para os testes: um lote de dois RPS do prestador de
-// integrador_nfse.xml, o primeiro com tomador e item com desconto, o segundo sem tomador.
+// Pedidos do integrador montados para os testes, do prestador de integrador_nfse.xml: um lote de
+// dois RPS, o primeiro com tomador e item com desconto, o segundo sem tomador; as consultas e o
+// cancelamento.
 static class Pedidos
 {
     public const string CNPJ = "11222333000181";
@@ -84,5 +85,26 @@ static class Pedidos
                 new tcComplementoServico { IdentificacaoRps = IdentificacaoRps((primeiroRps + 1).ToString()), Quantidade = 4, ValorUnitario = 50m, Servico = Servico(200m, 0m, 1) }
             }
         };
+    }
+
+    public static BeltaroConsultarLoteRpsEnvio ConsultaLote(string protocolo)
+    {
+        return new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = Prestador(), Protocolo = protocolo } };
+    }
+
+    public static BeltaroConsultarNfseRpsEnvio ConsultaNfseRps(int numeroRps)
+    {
+        return new BeltaroConsultarNfseRpsEnvio { ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio { Prestador = Prestador(), IdentificacaoRps = IdentificacaoRps(numeroRps.ToString()) } };
+    }
+
+    public static BeltaroConsultarNfseEnvio ConsultaNfse(string numero)
+    {
+        return new BeltaroConsultarNfseEnvio { ConsultarNfseFaixaEnvio = new ConsultarNfseFaixaEnvio { Prestador = Prestador(), Faixa = new tcFaixa { NumeroNfseFinal = numero } } };
+    }
+
+    public static BeltaroCancelarNfseEnvio Cancelamento(string numero)
+    {
+        tcIdentificacaoNfse nfse = new tcIdentificacaoNfse { Numero = numero, CpfCnpj = new tcCpfCnpj { Item = CNPJ }, InscricaoMunicipal = INSCRICAO, CodigoMunicipio = 2111300 };
+        return new BeltaroCancelarNfseEnvio { CancelarNfseEnvio = new CancelarNfseEnvio { Pedido = new tcPedidoCancelamento { InfPedidoCancelamento = new tcInfPedidoCancelamento { Id = "canc" + numero, IdentificacaoNfse = nfse } } } };
     }
 }

@@ -8,10 +8,12 @@ namespace nfsecomum
     public static class Log
     {
         private const string ARQUIVO = "integrador.log";
+        private static readonly object trava = new object();
 
         public static void WriteLine(string linha)
         {
-            File.AppendAllText(ARQUIVO, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + linha + Environment.NewLine);
+            lock (trava)
+                File.AppendAllText(ARQUIVO, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + linha + Environment.NewLine);
         }
     }
 }
