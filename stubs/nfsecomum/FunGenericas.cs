@@ -14,7 +14,7 @@ namespace Funcoes
             conf.Load("integrador_nfse.xml");
             foreach (XmlNode empresa in conf.DocumentElement.ChildNodes)
             {
-                if (empresa.FirstChild == null || !empresa.FirstChild.InnerText.Equals(cnpj))
+                if (!empresa.FirstChild.InnerText.Equals(cnpj))
                     continue;
                 XmlNode chave = empresa["chave"];
                 return chave == null ? "" : chave.InnerText;

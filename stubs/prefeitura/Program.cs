@@ -77,7 +77,7 @@ namespace prefeitura
         }
 
         // One request at a time, so the numbering and the notes stay consistent.
-        public string Processa(string operacao, string mensagemXml)
+        private string Processa(string operacao, string mensagemXml)
         {
             lock (notas)
             {
