@@ -137,6 +137,7 @@ namespace plugins
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_saoluis BeltaroConsultarLoteRps " + VERSAO);
+            gsNumeroNota = "";
 
             string cnpjPref = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item.Trim();
 
@@ -188,6 +189,7 @@ namespace plugins
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_saoluis BeltaroConsultarNfseRps " + VERSAO);
+            gsNumeroNota = "";
             
             Municipio.Carrega();
              
@@ -249,6 +251,7 @@ namespace plugins
         public void BeltaroConsultarNfse(BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_saoluis BeltaroConsultarNfse " + VERSAO);
+            gsNumeroNota = "";
             
             try
             {
@@ -316,6 +319,7 @@ namespace plugins
         public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_saoluis BeltaroCancelarNfse " + VERSAO);
+            gsNumeroNota = "";
             
             Municipio.Carrega();
             
@@ -342,19 +346,18 @@ namespace plugins
                                 
                 Log.WriteLine("ENVIO convertido\r\n" + loteRps);
                 // Prefixes the tag before checking for the serializer's xsd-first declaration
-                // order. The else branch repeats this prefixing, so ns1 is already present before
-                // its Replace runs.
+                // order, so both branches start from the ns1-prefixed root.
                 loteRps = loteRps.Replace("ReqCancelamentoNFSe", "ns1:ReqCancelamentoNFSe");
                 
                 // Remove a string xmlns="" logo apos o cabecalho do XML 
                 if(loteRps.Contains("ns1:ReqCancelamentoNFSe xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://localhost:8080/WsNFe2/lote\">")){
-                  // In this ordering the schemaLocation ends up naming
-                  // "ns1:ReqCancelamentoNFSe.xsd", unlike the other branch.
+                  // In either ordering the schemaLocation ends up naming
+                  // "ns1:ReqCancelamentoNFSe.xsd".
                   loteRps = loteRps.Replace("ns1:ReqCancelamentoNFSe xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://localhost:8080/WsNFe2/lote\">", "ns1:ReqCancelamentoNFSe xmlns:ns1=\"http://localhost:8080/WsNFe2/lote\" xmlns:tipos=\"http://localhost:8080/WsNFe2/tp\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://localhost:8080/WsNFe2/lote http://localhost:8080/WsNFe2/xsd/ns1:ReqCancelamentoNFSe.xsd\">");
                 }else{
                   loteRps = loteRps.Replace(" xmlns=\"\"", "");
                   loteRps = loteRps.Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://localhost:8080/WsNFe2/lote\"", "xmlns:ns1=\"http://localhost:8080/WsNFe2/lote\" xmlns:tipos=\"http://localhost:8080/WsNFe2/tp\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://localhost:8080/WsNFe2/lote http://localhost:8080/WsNFe2/xsd/ReqCancelamentoNFSe.xsd\"");
-                  loteRps = loteRps.Replace("ReqCancelamentoNFSe", "ns1:ReqCancelamentoNFSe");
+                  loteRps = loteRps.Replace("xsd/ReqCancelamentoNFSe", "xsd/ns1:ReqCancelamentoNFSe");
                 }
 
                 XmlDocument doc = new XmlDocument();
@@ -596,7 +599,7 @@ namespace plugins
                 ///////////////////////////////////////////////////////////
                 conv.Cabecalho.ValorTotalDeducoes = conv.Cabecalho.ValorTotalDeducoes + infValSrv.ValorDeducoes; // TOTAL GERAL                   
                 // The lote service total is net of both discount types, while deductions are
-                // summed separately and subtracted only when building the signature.
+                // summed separately. Each RPS's signature uses its own values instead.
                 conv.Cabecalho.ValorTotalServicos = conv.Cabecalho.ValorTotalServicos + infValSrv.ValorServicos - infValSrv.DescontoCondicionado - infValSrv.DescontoIncondicionado;
                 conRPS.ValorPIS = infValSrv.ValorPis;
                 conRPS.ValorCOFINS = infValSrv.ValorCofins;
@@ -699,8 +702,8 @@ namespace plugins
                 // is removed, so 1234.5 becomes "000000000123450" (15 digits). Both "." and ","
                 // are stripped so the result does not depend on the current culture's decimal
                 // separator.
-                String valorTotal = (conv.Cabecalho.ValorTotalServicos - conv.Cabecalho.ValorTotalDeducoes).ToString("0000000000000.00").Replace(".","").Replace(",","");
-                String valorTotalDeducoes = conv.Cabecalho.ValorTotalDeducoes.ToString("0000000000000.00").Replace(".","").Replace(",","");                
+                String valorTotal = (vlrTotalRPS - infValSrv.ValorDeducoes).ToString("0000000000000.00").Replace(".","").Replace(",","");
+                String valorTotalDeducoes = infValSrv.ValorDeducoes.ToString("0000000000000.00").Replace(".","").Replace(",","");                
                 // Signature input is a fixed-width concatenation: inscription padded to 11, series
                 // padded to 5 with spaces, RPS number padded to 12, date as yyyyMMdd, taxation
                 // letter, a space, situation, retention flag S/N, then two 15-digit amounts,
@@ -864,9 +867,9 @@ namespace plugins
                 foreach (XmlNode erros in oErros) 
                 {
                   if(oCode.Count > 0){
-                      // Uses the first Codigo in the whole document for every error, truncated to
-                      // 4 characters, while the description comes from each Erro's second child.
-                      codErro = oCode[0].InnerText.Length > 4 ? oCode[0].InnerText.Substring(0, 4) : oCode[0].InnerText;
+                      // Uses each Erro's first child as its code, truncated to 4 characters, and its
+                      // second child as the description.
+                      codErro = erros.ChildNodes.Item(0).InnerText.Length > 4 ? erros.ChildNodes.Item(0).InnerText.Substring(0, 4) : erros.ChildNodes.Item(0).InnerText;
                       // Messages are split into chunks of 200 characters, each sent as its own
                       // MensagemRetorno with the same code.
                       foreach(string vDesc in ChunksUpto(erros.ChildNodes.Item(1).InnerText, 200)){
@@ -874,7 +877,7 @@ namespace plugins
                       }
                   }else{
                       codErro = "99";     
-                      foreach(string vDesc in ChunksUpto(oErros[0].InnerText, 200)){
+                      foreach(string vDesc in ChunksUpto(erros.InnerText, 200)){
                         dados += "<MensagemRetorno><Codigo>" + codErro + "</Codigo><Mensagem>" + vDesc + "</Mensagem></MensagemRetorno>";
                       }
                   }

@@ -63,10 +63,11 @@ public class PluginTests
         Assert.Equal(new[] { 1m, 90m, 90m }, new[] { rps1.Itens[0].Quantidade, rps1.Itens[0].ValorUnitario, rps1.Itens[0].ValorTotal });
         Assert.Equal(new[] { 4m, 50m, 200m }, new[] { rps2.Itens[1].Quantidade, rps2.Itens[1].ValorUnitario, rps2.Itens[1].ValorTotal });
 
-        // Assinatura: SHA-1 em Base64 da cadeia de campos de largura fixa, em bytes UTF-16
-        string cadeia = "00000012345" + "A    " + "000000000001" + "20261213" + "T" + " " + "N" + "N" + "000000000009000" + "000000000000000" + "0000000107" + "00012345678909";
-        string hash = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.Default.GetBytes(cadeia)));
-        Assert.Equal(Encoding.Unicode.GetBytes(hash), rps1.Assinatura);
+        // Assinatura: SHA-1 em Base64 da cadeia de campos de largura fixa, em bytes UTF-16, com os
+        // valores do proprio RPS (o segundo: 200 menos 5 de deducoes), nao os totais do lote
+        Func<string, byte[]> assinatura = cadeia => Encoding.Unicode.GetBytes(Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.Default.GetBytes(cadeia))));
+        Assert.Equal(assinatura("00000012345" + "A    " + "000000000001" + "20261213" + "T" + " " + "N" + "N" + "000000000009000" + "000000000000000" + "0000000107" + "00012345678909"), rps1.Assinatura);
+        Assert.Equal(assinatura("00000012345" + "A    " + "000000000002" + "20261213" + "T" + " " + "N" + "S" + "000000000019500" + "000000000000500" + "0000000107" + "00000000000000"), rps2.Assinatura);
     }
 
     [Theory]
